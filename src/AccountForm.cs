@@ -388,7 +388,7 @@ public sealed class AccountForm : Form
     /// Returns the subscription line and its colour; a missing expiry or tariff name counts as no
     /// subscription.
     /// </summary>
-    private static (string Text, Color Color) FormatSubscription(MeResult me)
+    internal static (string Text, Color Color) FormatSubscription(MeResult me)
     {
         if (me.ExpiresAt is null || string.IsNullOrEmpty(me.TariffName))
         {

@@ -28,7 +28,9 @@ public static class PingService
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             using var cts = new CancellationTokenSource(TimeoutMs);
-            await client.ConnectAsync(node.Host, node.Port, cts.Token);
+            // net48's ConnectAsync takes no token, so the timeout closes the client instead, which
+            // fails the pending connect.
+            using (cts.Token.Register(client.Close)) await client.ConnectAsync(node.Host, node.Port);
             sw.Stop();
             // Only the connect itself is timed, so the value includes DNS resolution of the host.
             node.PingMs = (int)sw.ElapsedMilliseconds;

@@ -39,6 +39,9 @@ public static class Theme
     public static readonly Color BrandGradientEnd = Color.FromArgb(14, 165, 233);
     public static readonly Color Cyan = Color.FromArgb(34, 211, 238);
 
+    // CS_DROPSHADOW: the system shadow that borderless windows otherwise lack.
+    public const int CsDropShadow = 0x00020000;
+
     /// <summary>
     /// A fixed seed keeps the map noise identical across runs, so the map does not shimmer between
     /// repaints.
@@ -139,7 +142,7 @@ public static class Theme
             // neither font loaded.
             if (stream is null) return;
             var data = new byte[stream.Length];
-            stream.ReadExactly(data);
+            if (stream.Read(data, 0, data.Length) != data.Length) throw new EndOfStreamException();
             // AddMemoryFont needs unmanaged memory, so the managed bytes are copied into a block
             // from AllocHGlobal.
             var ptr = Marshal.AllocHGlobal(data.Length);
