@@ -10,7 +10,7 @@ dotnet build src/TalroVan.csproj -o build/app -nologo -v q
 dotnet build stubs/sing-box/sing-box.csproj -o build/app -nologo -v q
 dotnet build stubs/backend/Backend.csproj -o build/backend -nologo -v q
 
-dotnet build/backend/Backend.dll --urls "http://127.0.0.1:$PORT" > build/backend.log 2>&1 &
+dotnet build/backend/Backend.dll --urls "http://127.0.0.1:$PORT" --Logging:LogLevel:Default=Warning > build/backend.log 2>&1 &
 BACKEND=$!
 trap 'kill $BACKEND 2>/dev/null || true' EXIT
 for _ in $(seq 50); do curl -s -o /dev/null "http://127.0.0.1:$PORT/api/web/tariffs" && break; sleep 0.2; done

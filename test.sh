@@ -27,7 +27,7 @@ display=99
 while [ -e "/tmp/.X11-unix/X$display" ] || [ -e "/tmp/.X$display-lock" ]; do display=$((display - 1)); done
 Xvfb ":$display" -screen 0 1280x800x24 -nolisten tcp >"$tmp/xvfb.log" 2>&1 &
 xvfb=$!
-dotnet build/backend/Backend.dll --urls "http://127.0.0.1:$PORT" >"$tmp/backend.log" 2>&1 &
+dotnet build/backend/Backend.dll --urls "http://127.0.0.1:$PORT" --Logging:LogLevel:Default=Warning >"$tmp/backend.log" 2>&1 &
 backend=$!
 trap 'kill $xvfb $backend 2>/dev/null; rm -rf "$tmp"' EXIT
 for _ in $(seq 100); do curl -s -o /dev/null "http://127.0.0.1:$PORT/api/web/tariffs" && break; sleep 0.2; done

@@ -1,8 +1,8 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
 
 // The tests share the settings folder, the stand-in backend and the screen, so they run one by one.
@@ -16,19 +16,30 @@ namespace TalroVan.Tests;
 /// </summary>
 static class Ui
 {
-    public static void Run(Action body)
+    // Mono posts every await continuation to the thread that first made a WinForms
+    // synchronisation context, so all the tests share one UI thread, as the program has one.
+    static readonly BlockingCollection<(Action Body, TaskCompletionSource<bool> Done)> Work = new();
+
+    static Ui()
     {
-        Exception? error = null;
         var thread = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { body(); }
-            catch (Exception e) { error = e; }
-        });
+            foreach (var (body, done) in Work.GetConsumingEnumerable())
+            {
+                try { body(); done.SetResult(true); }
+                catch (Exception e) { done.SetException(e); }
+            }
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    public static void Run(Action body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Work.Add((body, done));
+        done.Task.GetAwaiter().GetResult();
     }
 
     public static void Pump(int ms)

@@ -50,8 +50,8 @@ public class MainWindowTests
 
                 Ui.Field(form, "Пароль").Input.Text = Stub.DemoPassword;
                 Ui.Click("Войти", form);
-                Ui.WaitForText(form, Stub.Demo);
-                Assert.NotNull(Ui.Visible(form, "Нет активной подписки"));
+                Ui.WaitForText(form, "Нет активной подписки");
+                Assert.Contains(Ui.All(form).OfType<Label>(), l => l.Visible && l.Text == Stub.Demo);
                 form.Close();
             }
 
