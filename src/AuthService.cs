@@ -15,7 +15,7 @@ public sealed class AuthService
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     // The service's JSON is camelCase; Web defaults also read numbers and names leniently.
-    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private string? _token;
 
