@@ -36,6 +36,11 @@ public sealed class AppSettings
         "TalroVan", "settings.json");
 
     /// <summary>
+    /// The session, the install marker and the core's config are kept in the same folder.
+    /// </summary>
+    internal static string FileBeside(string name) => Path.Combine(Path.GetDirectoryName(PathOnDisk)!, name);
+
+    /// <summary>
     /// Any missing, unreadable or malformed file yields default settings, so startup never fails on
     /// a bad settings file.
     /// </summary>

@@ -26,9 +26,7 @@ public sealed class AuthService
     public static string BaseUrl =>
         (Environment.GetEnvironmentVariable("TALROVAN_API_URL") is { Length: > 0 } url ? url : "https://vpn-service.example").TrimEnd('/');
 
-    private static string TokenPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "TalroVan", "session");
+    private static string TokenPath => AppSettings.FileBeside("session");
 
     public AuthService()
     {

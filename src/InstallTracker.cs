@@ -8,9 +8,7 @@ namespace TalroVan;
 /// </summary>
 public static class InstallTracker
 {
-    private static string MarkerPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "TalroVan", "installed");
+    private static string MarkerPath => AppSettings.FileBeside("installed");
 
     public static async Task FireFirstRunAsync()
     {

@@ -23,9 +23,7 @@ public sealed class VpnCore : IDisposable
 
     public bool IsRunning => _process is { HasExited: false };
 
-    public static string ConfigPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "TalroVan", "sing-box.json");
+    public static string ConfigPath => AppSettings.FileBeside("sing-box.json");
 
     private static string CorePath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sing-box.exe");
 
