@@ -1,8 +1,11 @@
 // Stand-in for the service's backend (sign-in, account, billing, subscription), for tests and
 // ./start.sh. It serves the client's API on loopback from data.json and what the requests change,
-// kept in memory. It answers unpaid: payments stay PENDING until a test's own call to
-// POST /stub/payments/{id}/status changes them. It also opens the TCP ports of the nodes it lists
-// on loopback addresses of this machine, so pings are real; they carry no VPN traffic.
+// kept in memory. Only the sessions it issues outlive it, as the service's own do: they go to
+// sessions.json beside data.json (token -> e-mail); payments, password changes and subscriptions
+// start afresh from data.json at each start. It answers unpaid: payments stay PENDING until a
+// test's own call to POST /stub/payments/{id}/status changes them. It also opens the TCP ports of
+// the nodes it lists on loopback addresses of this machine, so pings are real; they carry no VPN
+// traffic.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,6 +18,14 @@ var tariffs = data["tariffs"]!.AsArray().Select(t => t!.AsObject()).ToList();
 var promos = data["promoCodes"]!.AsArray().Select(p => p!.AsObject()).ToList();
 var nodes = data["nodes"]!.AsArray().Select(n => n!.AsObject()).ToList();
 var sessions = new Dictionary<string, JsonObject>();
+string sessionsFile = Path.Combine(AppContext.BaseDirectory, "sessions.json");
+// A missing or unreadable file means no sessions; an e-mail no seeded account has is dropped.
+try
+{
+    foreach (var (token, email) in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(sessionsFile)) ?? new())
+        if (accounts.FirstOrDefault(a => (string?)a["email"] == email) is { } account) sessions[token] = account;
+}
+catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
 var payments = new Dictionary<string, JsonObject>();
 var installs = new HashSet<string>();
 var gate = new object();
@@ -78,7 +89,11 @@ app.MapPost("/api/web/auth/login", async (HttpContext ctx) =>
     var account = accounts.FirstOrDefault(a => string.Equals((string?)a["email"], email.Trim(), StringComparison.OrdinalIgnoreCase));
     if (account == null || (string?)account["password"] != password) return Error(401, "Неверный e-mail или пароль");
     string token = Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLowerInvariant();
-    lock (gate) sessions[token] = account;
+    lock (gate)
+    {
+        sessions[token] = account;
+        File.WriteAllText(sessionsFile, JsonSerializer.Serialize(sessions.ToDictionary(s => s.Key, s => (string?)s.Value["email"])));
+    }
     return Results.Json(new { token });
 });
 
