@@ -600,12 +600,11 @@ public sealed class Form1 : Form
         Theme.DrawGlobeLimbArcs(g, HeroRect, center);
 
         bool connected = _connectedNode != null;
-        Color state = connected ? Theme.Success : Theme.AccentBlue;
         using (var fill = new LinearGradientBrush(ConnectCircle, connected ? Theme.Success : Theme.BrandGradientStart, connected ? Theme.Cyan : Theme.BrandGradientEnd, LinearGradientMode.ForwardDiagonal))
             g.FillEllipse(fill, ConnectCircle);
         using (var ring = new Pen(Color.FromArgb(150, Color.White), 2f))
             g.DrawEllipse(ring, ConnectCircle);
         IconGlyph.Draw(g, GlyphKind.Power, new RectangleF(center.X - 20, center.Y - 22, 40, 40), Color.White);
-        IconGlyph.DrawShieldState(g, new RectangleF(center.X - 9, ConnectCircle.Bottom + 12, 18, 22), connected ? state : Theme.TextSecondary, connected);
+        IconGlyph.DrawShieldState(g, new RectangleF(center.X - 9, ConnectCircle.Bottom + 12, 18, 22), connected ? Theme.Success : Theme.TextSecondary, connected);
     }
 }
