@@ -379,9 +379,12 @@ public sealed class AccountForm : Form
             Theme.TryEnableDarkTitleBarAndRoundedCorners(Handle);
             Theme.FadeIn(this, 140);
         };
-        // Losing focus closes the window, so it behaves like a popup; a modal child such as the
-        // payment dialog also triggers this when it takes focus.
-        Deactivate += (_, _) => Close();
+        // Losing focus closes the window, so it behaves like a popup; focus taken by a modal child
+        // such as the payment dialog leaves it open, so the payment's result still reaches it.
+        Deactivate += (_, _) =>
+        {
+            if (!Application.OpenForms.Cast<Form>().Any(f => f.Owner == this)) Close();
+        };
     }
 
     /// <summary>

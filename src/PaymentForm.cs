@@ -623,9 +623,10 @@ public sealed class PaymentForm : System.Windows.Forms.Form
                 ? await _payments.GetBybitStatusAsync(id, _activeBybitToken)
                 : (await _payments.GetStatusAsync(id))?.Status;
 
-            // The form may have been closed while the request was pending. A null status means no
+            // The form may have been closed, or the payment cancelled or replaced, while the request
+            // was pending; an answer about another payment is dropped. A null status means no
             // usable answer, so the screen stays as it is and the next tick tries again.
-            if (!IsHandleCreated || IsDisposed || status == null)
+            if (!IsHandleCreated || IsDisposed || status == null || id != _settings.PendingPaymentId)
             {
                 return;
             }

@@ -91,7 +91,7 @@ public sealed class PaymentService
                     item.GetProperty("priceRub").GetInt32(),
                     item.GetProperty("durationDays").GetInt32(),
                     item.GetProperty("deviceLimit").GetInt32(),
-                    item.TryGetProperty("trafficLimitGb", out var tr) ? tr.GetInt32() : 0));
+                    item.TryGetProperty("trafficLimitGb", out var tr) && tr.ValueKind == JsonValueKind.Number ? tr.GetInt32() : 0));
             }
             return list;
         }

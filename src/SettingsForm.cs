@@ -264,12 +264,12 @@ public sealed class SettingsForm : Form
     }
 
     /// <summary>
-    /// The list is rebuilt from scratch each time. An empty list shows a "Список пуст" placeholder
-    /// instead of rows.
+    /// The list is rebuilt from scratch each time, and the old rows are disposed. An empty list
+    /// shows a "Список пуст" placeholder instead of rows.
     /// </summary>
     private void RefreshBypassList()
     {
-        _bypassList.Controls.Clear();
+        while (_bypassList.Controls.Count > 0) _bypassList.Controls[0].Dispose();
         if (_settings.SplitTunnelBypassApps.Count == 0)
         {
             _bypassList.Controls.Add(new Label

@@ -420,20 +420,20 @@ public static class Theme
             // keeps the Bitmap at least 1x1, because a zero or negative size would throw.
             var size = new Size(Math.Max(1, bounds.Width + 1), Math.Max(1, bounds.Height + 1));
             // The bitmap is rebuilt only when the size or hover state changes. A different radius
-            // or a moved bounds with the same size reuses the old image.
+            // with the same size reuses the old image; a moved bounds only moves the blit.
             if (_bitmap is null || _size != size || _hover != hover)
             {
                 _bitmap?.Dispose();
                 _bitmap = new Bitmap(size.Width, size.Height);
                 using (var cacheGraphics = Graphics.FromImage(_bitmap))
-                    DrawGlassCard(cacheGraphics, bounds, radius, hover);
+                    DrawGlassCard(cacheGraphics, new Rectangle(Point.Empty, bounds.Size), radius, hover);
                 _size = size;
                 _hover = hover;
             }
 
-            // The card is drawn into the bitmap at bounds' own coordinates, and the bitmap is
-            // blitted at the origin. Both use the same coordinate frame.
-            g.DrawImage(_bitmap, 0, 0);
+            // The card is drawn into the bitmap at its origin, and the bitmap is blitted at bounds'
+            // own position.
+            g.DrawImage(_bitmap, bounds.X, bounds.Y);
         }
 
         /// <summary>
@@ -624,8 +624,8 @@ public static class Theme
             // so an unsupported attribute leaves the default look.
             int dark = 1;
             DwmSetWindowAttribute(handle, 20, ref dark, 4);
-            int roundCorners = -2;
-            DwmSetWindowAttribute(handle, 34, ref roundCorners, 4);
+            int roundCorners = 2;
+            DwmSetWindowAttribute(handle, 33, ref roundCorners, 4);
         }
         catch { }
     }

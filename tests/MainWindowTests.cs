@@ -4,7 +4,7 @@ using System.Reflection;
 namespace TalroVan.Tests;
 
 /// <summary>
-/// Start and sign-in, through Form1 as Program creates it.
+/// Start and sign-in, through Form1 as Program creates it, and the Theme drawing it rests on.
 /// </summary>
 public class MainWindowTests
 {
@@ -60,6 +60,16 @@ public class MainWindowTests
             Ui.WaitForText(restarted, Stub.Demo);
             restarted.Close();
         });
+    }
+
+    [Fact]
+    public void A_cached_glass_card_is_drawn_at_its_bounds()
+    {
+        using var canvas = new Bitmap(200, 160);
+        using (var g = Graphics.FromImage(canvas))
+            new Theme.GlassCardCache().Draw(g, new Rectangle(100, 80, 80, 60), 12);
+        Assert.NotEqual(0, canvas.GetPixel(140, 110).A);
+        Assert.Equal(0, canvas.GetPixel(40, 30).A);
     }
 
     [Fact]

@@ -156,6 +156,7 @@ public sealed class PillButton : Control
 
         Color foreColor = !Enabled ? Color.FromArgb(140, TextColor) : (Outline ? FillColor : TextColor);
         using StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using SolidBrush textBrush = new SolidBrush(foreColor);
         if (Icon is not null)
         {
             // Passing Width as the layout width lets long labels wrap in the measurement.
@@ -168,11 +169,11 @@ public sealed class PillButton : Control
             IconGlyph.Draw(g, Icon.Value, iconRect, foreColor);
             RectangleF tr = new RectangleF(left + 22 + 8, 0, textSize.Width, Height);
             using StringFormat lf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
-            g.DrawString(Text, Font, new SolidBrush(foreColor), tr, lf);
+            g.DrawString(Text, Font, textBrush, tr, lf);
         }
         else
         {
-            g.DrawString(Text, Font, new SolidBrush(foreColor), rect, format);
+            g.DrawString(Text, Font, textBrush, rect, format);
         }
 
         if (_isLoading)
