@@ -100,7 +100,7 @@ public sealed class AccountForm : Form
             Height = 38,
             FillColor = Theme.AccentBlue,
         };
-        payBtn.Click2 += (_, _) =>
+        payBtn.Clicked += (_, _) =>
         {
             // The payment dialog is modal and disposed here; only a completed payment marks the
             // subscription as changed for the caller.
@@ -175,7 +175,7 @@ public sealed class AccountForm : Form
             ForeColor = Theme.Success,
             BackColor = Color.Transparent,
         };
-        copyRefBtn.Click2 += (_, _) =>
+        copyRefBtn.Clicked += (_, _) =>
         {
             // With no referral link there is nothing to copy and no feedback is shown.
             if (string.IsNullOrEmpty(me.ReferralWebLink)) return;
@@ -236,7 +236,7 @@ public sealed class AccountForm : Form
             FillColor = Theme.TelegramBlue,
             Icon = GlyphKind.Telegram,
         };
-        supportBtn.Click2 += (_, _) => Theme.TryOpenExternalUrl(SupportUrl);
+        supportBtn.Clicked += (_, _) => Theme.TryOpenExternalUrl(SupportUrl);
 
         Controls.AddRange(new Control[]
         {
@@ -307,7 +307,7 @@ public sealed class AccountForm : Form
                 FillColor = Theme.AccentBlue,
                 Outline = true,
             };
-            changePwBtn.Click2 += async (_, _) =>
+            changePwBtn.Clicked += async (_, _) =>
             {
                 string currentPass = currentPwBox.Input.Text;
                 string newPass = newPwBox.Input.Text;

@@ -113,7 +113,7 @@ public sealed class Form1 : Form
         _passwordBox = new DarkTextBox(true) { Left = 24, Top = 214, Width = W - 48, Height = 40 };
         _passwordBox.Input.PlaceholderText = "Пароль";
         _signInBtn = new PillButton { Text = "Войти", Left = 24, Top = 270, Width = W - 48, Height = 44, FillColor = Theme.AccentBlue };
-        _signInBtn.Click2 += async (_, _) => await SignInAsync();
+        _signInBtn.Clicked += async (_, _) => await SignInAsync();
         _passwordBox.Input.KeyDown += async (_, e) =>
         {
             if (e.KeyCode != Keys.Enter) return;
@@ -135,7 +135,7 @@ public sealed class Form1 : Form
             Text = "Аккаунт", Left = W - 180, Top = 14, Width = 88, Height = 30,
             FillColor = Theme.AccentBlue, Outline = true, Font = Theme.FontRegular(8.5f),
         };
-        accountBtn.Click2 += async (_, _) => await OpenAccountAsync();
+        accountBtn.Clicked += async (_, _) => await OpenAccountAsync();
         var gear = new IconGlyph { Kind = GlyphKind.Gear, Tint = Theme.TextSecondary, Left = W - 78, Top = 19, Width = 20, Height = 20, Cursor = Cursors.Hand };
         gear.Click += (_, _) =>
         {
@@ -194,7 +194,7 @@ public sealed class Form1 : Form
             Font = Theme.FontRegular(8.5f), ForeColor = Theme.TextSecondary, BackColor = Color.Transparent,
         };
         _renewBtn = new PillButton { Text = "Продлить подписку", Left = 24, Top = 466, Width = W - 48, Height = 40, FillColor = Theme.AccentBlue };
-        _renewBtn.Click2 += async (_, _) => await OpenAccountAsync();
+        _renewBtn.Clicked += async (_, _) => await OpenAccountAsync();
         // The list sits in a rounded frame like SettingsForm's bypass list.
         _serverBox = new Panel { Left = 24, Top = 424, Width = W - 48, Height = 208, BackColor = Theme.Surface };
         _serverBox.Paint += (_, e) =>

@@ -321,7 +321,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
             BackColor = System.Drawing.Color.Transparent
         };
 
-        applyPromoBtn.Click2 += async (_, _) =>
+        applyPromoBtn.Clicked += async (_, _) =>
         {
             // An empty code sends no request and leaves the price and feedback unchanged.
             var code = promoBox.Input.Text.Trim();
@@ -375,10 +375,10 @@ public sealed class PaymentForm : System.Windows.Forms.Form
         var heleketBtn = new PillButton { Text = "Криптовалюта", Left = 24, Top = 254, Width = W - 48, Height = 44, Outline = true, FillColor = Theme.AccentViolet };
         var starsBtn = new PillButton { Text = "Telegram Stars", Left = 24, Top = 304, Width = W - 48, Height = 44, FillColor = Theme.TelegramBlue, Icon = GlyphKind.Telegram };
 
-        lavaBtn.Click2 += (_, _) => CreateAndShowAsync("lava", lavaBtn);
-        bybitBtn.Click2 += (_, _) => CreateAndShowAsync("bybit", bybitBtn);
-        heleketBtn.Click2 += (_, _) => CreateAndShowAsync("heleket", heleketBtn);
-        starsBtn.Click2 += (_, _) => CreateAndShowAsync("stars", starsBtn);
+        lavaBtn.Clicked += (_, _) => CreateAndShowAsync("lava", lavaBtn);
+        bybitBtn.Clicked += (_, _) => CreateAndShowAsync("bybit", bybitBtn);
+        heleketBtn.Clicked += (_, _) => CreateAndShowAsync("heleket", heleketBtn);
+        starsBtn.Clicked += (_, _) => CreateAndShowAsync("stars", starsBtn);
 
         var back = new System.Windows.Forms.LinkLabel
         {
@@ -529,7 +529,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
                 Height = 44,
                 FillColor = Theme.AccentBlue
             };
-            openBtn.Click2 += (_, _) => TryOpenUrl(result.PaymentUrl);
+            openBtn.Clicked += (_, _) => TryOpenUrl(result.PaymentUrl);
             items.Add(openBtn);
 
             // Страница открывается сразу автоматически; кнопка выше остаётся
@@ -697,7 +697,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
             BackColor = System.Drawing.Color.Transparent
         };
         var okBtn = new PillButton { Text = "Готово", Left = 24, Top = 136, Width = W - 48, Height = 44, FillColor = Theme.Success };
-        okBtn.Click2 += (_, _) => Close();
+        okBtn.Clicked += (_, _) => Close();
 
         SetContent(new System.Windows.Forms.Control[] { icon, msg, okBtn });
     }

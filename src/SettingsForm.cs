@@ -190,7 +190,7 @@ public sealed class SettingsForm : Form
             Text = "Добавить", Left = W - 24 - 76, Top = top + 42, Width = 76, Height = 34,
             FillColor = Theme.AccentBlue, Font = Theme.FontRegular(9),
         };
-        addBtn.Click2 += (_, _) => AddBypassApp();
+        addBtn.Clicked += (_, _) => AddBypassApp();
         _bypassInput.Input.KeyDown += (_, e) =>
         {
             if (e.KeyCode != Keys.Enter) return;

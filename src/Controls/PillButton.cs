@@ -62,7 +62,7 @@ public sealed class PillButton : Control
             Invalidate();
         }
     }
-    public event EventHandler? Click2;
+    public event EventHandler? Clicked;
     public PillButton()
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
@@ -119,8 +119,8 @@ public sealed class PillButton : Control
     protected override void OnClick(EventArgs e)
     {
         base.OnClick(e);
-        // Click2 fires after base.OnClick, so ordinary Click handlers run first.
-        Click2?.Invoke(this, e);
+        // Clicked fires after base.OnClick, so ordinary Click handlers run first.
+        Clicked?.Invoke(this, e);
     }
     protected override void OnPaint(PaintEventArgs e)
     {
