@@ -444,7 +444,7 @@ public sealed class AccountForm : Form
         {
             var cp = base.CreateParams;
             // Adds a window class style flag to the borderless form's creation parameters.
-            cp.ClassStyle |= 0x00020000;
+            cp.ClassStyle |= Theme.CsDropShadow;
             return cp;
         }
     }

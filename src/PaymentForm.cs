@@ -116,7 +116,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
         {
             var cp = base.CreateParams;
             // The form has no border, so without this class style the window would have no shadow.
-            cp.ClassStyle |= 0x00020000; // CS_DROPSHADOW — системная тень окна
+            cp.ClassStyle |= Theme.CsDropShadow;
             return cp;
         }
     }
