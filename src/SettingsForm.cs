@@ -77,11 +77,11 @@ public sealed class SettingsForm : Form
                 _settings.Save();
             },
             icon: GlyphKind.Shield);
-        var open = new List<Control> { title, close };
-        open.AddRange(toggleLaunchStartup);
-        open.AddRange(toggleAutoConnect);
-        open.AddRange(toggleThreat);
-        Controls.AddRange(open.ToArray());
+        var controls = new List<Control> { title, close };
+        controls.AddRange(toggleLaunchStartup);
+        controls.AddRange(toggleAutoConnect);
+        controls.AddRange(toggleThreat);
+        Controls.AddRange(controls.ToArray());
 
         BuildSplitTunnelSection(top: 268);
 
@@ -134,7 +134,7 @@ public sealed class SettingsForm : Form
     /// </summary>
     private Control[] BuildToggleRow(string label, string sub, int top, bool initialOn, Action<bool> onChanged, GlyphKind icon)
     {
-        var row = new IconGlyph
+        var glyph = new IconGlyph
         {
             Kind = icon,
             Tint = Theme.TextSecondary,
@@ -161,7 +161,7 @@ public sealed class SettingsForm : Form
         // The toggle's current state is passed on, and each change is saved right away, so there
         // is no Apply button.
         toggle.CheckedChanged += (_, _) => onChanged(toggle.IsOn);
-        return new Control[] { row, title, desc, toggle };
+        return new Control[] { glyph, title, desc, toggle };
     }
 
     private void BuildSplitTunnelSection(int top)

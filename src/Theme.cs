@@ -310,8 +310,8 @@ public static class Theme
                 // Alpha runs from 135 to 210 as noise runs from 0 to 1, so brighter dots are also
                 // more often cyan (noise above 0.65).
                 using var brush = new SolidBrush(Color.FromArgb((int)(135 + noise * 75), accent));
-                float hitSize = 1.25f + noise * 0.9f;
-                g.FillEllipse(brush, dx - hitSize / 2f, dy - hitSize / 2f, hitSize, hitSize);
+                float dotSize = 1.25f + noise * 0.9f;
+                g.FillEllipse(brush, dx - dotSize / 2f, dy - dotSize / 2f, dotSize, dotSize);
             }
         }
     }
