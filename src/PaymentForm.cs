@@ -162,7 +162,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
 
         SetContent(new[]
         {
-            (System.Windows.Forms.Control)new System.Windows.Forms.Label
+            new System.Windows.Forms.Label
             {
                 Text = "Загрузка тарифов...",
                 Left = 24,
@@ -187,7 +187,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
         {
             SetContent(new[]
             {
-                (System.Windows.Forms.Control)new System.Windows.Forms.Label
+                new System.Windows.Forms.Label
                 {
                     Text = "Не удалось загрузить тарифы. Попробуйте позже или на сайте vpn-service.example.",
                     Left = 24,
@@ -219,7 +219,7 @@ public sealed class PaymentForm : System.Windows.Forms.Form
             list.Controls.Add(BuildTariffRow(tariff));
         }
 
-        SetContent(new[] { (System.Windows.Forms.Control)list });
+        SetContent(new[] { list });
     }
 
     private System.Windows.Forms.Control BuildTariffRow(Tariff tariff)
