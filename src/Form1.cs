@@ -430,8 +430,8 @@ public sealed class Form1 : Form
     private void SortNodes() => _nodes = _nodes.OrderBy(n => IsFavorite(n) ? 0 : 1).ThenBy(n => n.PingMs).ToList();
 
     /// <summary>
-    /// Rebuilds the list from _nodes; with none, the hint says why, and renewal is offered while
-    /// the subscription is not active.
+    /// Rebuilds the list from _nodes, disposing the old rows as SettingsForm's bypass list does; with
+    /// none, the hint says why, and renewal is offered while the subscription is not active.
     /// </summary>
     private void RenderServers(string emptyText)
     {
@@ -440,7 +440,7 @@ public sealed class Form1 : Form
         _serversHint.Visible = signedIn && _nodes.Count == 0;
         _renewBtn.Visible = signedIn && !SubscriptionActive;
         _serverBox.Visible = signedIn && _nodes.Count > 0;
-        _serverList.Controls.Clear();
+        while (_serverList.Controls.Count > 0) _serverList.Controls[0].Dispose();
         foreach (var node in _nodes)
         {
             _serverList.Controls.Add(BuildServerRow(node));
